@@ -1,0 +1,7 @@
+namespace Clients.Dejavoo.Models
+{
+    public class SettleResponseData
+    {
+        public GeneralData GeneralResponse { get; set; }
+    }
+}
