@@ -29,7 +29,7 @@ namespace Clients.Dejavoo.Clients
         }
 
         /// <inheritdoc />
-        public RemotePaymentData[] GetPayments(AmazonS3Client client, AwsSettings settings, string[] excludedLines)
+        public RemotePaymentData[] GetPayments(AmazonS3Client client, AwsSettings settings, params string[] excludedLines)
         {
             var result = this.GetFileNames(client, settings)
                 .SelectMany(key => settings.TpnList.Select(tpn => (FileName: key, Tpn: tpn.Trim())))
@@ -116,7 +116,7 @@ namespace Clients.Dejavoo.Clients
         }
 
         /// <inheritdoc />
-        public RemotePaymentData[] GetPayments(AwsSettings settings, string[] excludedLines)
+        public RemotePaymentData[] GetPayments(AwsSettings settings, params string[] excludedLines)
         {
             return this.SentToS3(
                 settings: settings,

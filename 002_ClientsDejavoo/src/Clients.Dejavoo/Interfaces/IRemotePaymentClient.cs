@@ -7,9 +7,9 @@ namespace Clients.Dejavoo.Interfaces
 {
     public interface IRemotePaymentClient
     {
-        RemotePaymentData[] GetPayments(AmazonS3Client client, AwsSettings settings, string[] excludedLines);
+        RemotePaymentData[] GetPayments(AmazonS3Client client, AwsSettings settings, params string[] excludedLines);
 
-        RemotePaymentData[] GetPayments(AwsSettings settings, string[] excludedLines);
+        RemotePaymentData[] GetPayments(AwsSettings settings, params string[] excludedLines);
 
         void SentToS3(AwsSettings settings, Action<AmazonS3Client> action);
 
