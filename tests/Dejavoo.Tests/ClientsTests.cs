@@ -8,7 +8,8 @@ using Xunit;
 
 namespace Dejavoo.Tests
 {
-    public sealed class ClientsTests : IClassFixture<StandIns>
+    [Collection(nameof(StandIns))]
+    public sealed class ClientsTests
     {
         private readonly StandIns _standIns;
         private readonly PaymentClient _client;

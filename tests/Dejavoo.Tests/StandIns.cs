@@ -4,11 +4,17 @@ using System.IO;
 using LazyCache;
 using Serilog;
 using Servers;
+using Xunit;
 
 namespace Dejavoo.Tests
 {
+    [CollectionDefinition(nameof(StandIns))]
+    public sealed class StandInsCollection : ICollectionFixture<StandIns>
+    {
+    }
+
     /// <summary>
-    /// The SPIn and S3 stand-ins on free loopback ports, shared by a test class.
+    /// The SPIn and S3 stand-ins on free loopback ports, shared by the tests (the S3 endpoint is set for the whole process).
     /// </summary>
     public sealed class StandIns : IDisposable
     {

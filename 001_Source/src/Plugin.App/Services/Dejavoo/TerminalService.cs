@@ -8,10 +8,8 @@ namespace Plugin.App.Services.Dejavoo
     using Autofac.Features.Indexed;
     using App.Interfaces;
     using App.Models;
-    using Clients.Dejavoo.Enums;
     using Clients.Dejavoo.Interfaces;
     using Clients.Dejavoo.Models;
-    using Extensions;
     using Polly;
     using Resto.Front.Api;
     using Resto.Front.Api.Data.Common;
