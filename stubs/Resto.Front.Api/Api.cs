@@ -64,6 +64,25 @@ namespace Resto.Front.Api
         IDisposable RegisterPaymentSystem(IPaymentProcessor paymentProcessor);
 
         IDisposable RegisterChequeTaskProcessor(IChequeTaskProcessor chequeTaskProcessor);
+
+        IDisposable AddButtonToPluginsMenu(string caption, Action<IViewManager> callback);
+    }
+
+    /// <summary>
+    /// The plugin class that iikoFront creates with its public parameterless constructor, and disposes when it stops.
+    /// </summary>
+    public interface IFrontPlugin : IDisposable
+    {
+    }
+
+    /// <summary>
+    /// The host's services, set by iikoFront before it creates the plugin.
+    /// </summary>
+    public static class PluginContext
+    {
+        public static IOperationService Operations { get; set; }
+
+        public static IPluginIntegrationService Integration { get; set; }
     }
 
     public interface IPaymentProcessor

@@ -18,6 +18,7 @@ using Resto.Front.Api.Data.Print;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Devices;
 using Resto.Front.Api.Exceptions;
+using Resto.Front.Api.UI;
 
 namespace Resto.Front.Api
 {
@@ -30,6 +31,7 @@ namespace Resto.Front.Api
         private readonly List<IDonationType> _donationTypes = new List<IDonationType>();
         private readonly Dictionary<string, IPaymentProcessor> _paymentSystems = new Dictionary<string, IPaymentProcessor>();
         private readonly List<IChequeTaskProcessor> _chequeTaskProcessors = new List<IChequeTaskProcessor>();
+        private readonly Dictionary<string, Action<IViewManager>> _buttons = new Dictionary<string, Action<IViewManager>>();
         private readonly IPrinterRef _printer = new Printer();
         private readonly ICredentials _credentials = new Credentials();
 
@@ -48,6 +50,8 @@ namespace Resto.Front.Api
         public IReadOnlyCollection<IPaymentProcessor> PaymentSystems => _paymentSystems.Values;
 
         public IReadOnlyCollection<IChequeTaskProcessor> ChequeTaskProcessors => _chequeTaskProcessors;
+
+        public IReadOnlyCollection<string> Buttons => _buttons.Keys;
 
         public IPaymentType AddPaymentType(string name, PaymentTypeKind kind, string paymentSystemKey = null)
         {
@@ -172,6 +176,25 @@ namespace Resto.Front.Api
         {
             _chequeTaskProcessors.Add(chequeTaskProcessor);
             return new Registration(() => _chequeTaskProcessors.Remove(chequeTaskProcessor));
+        }
+
+        public IDisposable AddButtonToPluginsMenu(string caption, Action<IViewManager> callback)
+        {
+            _buttons.Add(caption, callback);
+            return new Registration(() => _buttons.Remove(caption));
+        }
+
+        /// <summary>
+        /// The cashier presses a button of the plugins menu.
+        /// </summary>
+        public void PressButton(string caption)
+        {
+            if (!_buttons.TryGetValue(caption, out var callback))
+            {
+                throw new InvalidOperationException($"There is no plugins-menu button {caption}.");
+            }
+
+            callback(null);
         }
 
         public IEnumerable<IOrder> GetOrders() => _orders.ToList();

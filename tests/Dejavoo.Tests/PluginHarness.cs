@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Clients.Dejavoo.Clients;
 using Clients.Dejavoo.Interfaces;
 using Clients.Dejavoo.Models.Configs;
@@ -14,11 +15,12 @@ using Resto.Front.Api.Data.Payments;
 namespace Dejavoo.Tests
 {
     /// <summary>
-    /// The in-memory host with the Dejavoo payment and donation types, and the plugin's classes joined as the program joins them.
+    /// The in-memory host with the Dejavoo payment and donation types and the settings, and the plugin's classes joined
+    /// as the start joins them (registered with the host unless the test starts the plugin itself).
     /// </summary>
     public sealed class PluginHarness : IDisposable
     {
-        public PluginHarness(StandIns standIns, IPaymentClient paymentClient = null, bool hasMainTerminal = true)
+        public PluginHarness(StandIns standIns, IPaymentClient paymentClient = null, bool hasMainTerminal = true, bool joinByHand = true, params DejavooTerminal[] otherTerminals)
         {
             ConfigsFolder = Path.Combine(Path.GetTempPath(), "dejavoo-configs-" + Guid.NewGuid().ToString("N"));
             Host = new InMemoryHost(ConfigsFolder);
@@ -37,7 +39,8 @@ namespace Dejavoo.Tests
                 BucketName = StandIns.Bucket,
                 AccessKey = "access",
                 SecretKey = "secret",
-                Terminals = new[] { new DejavooTerminal { Tpn = StandIns.Tpn, AuthKey = StandIns.AuthKey, MerchantNumber = 1, IsMain = hasMainTerminal } },
+                Terminals = new[] { new DejavooTerminal { Tpn = StandIns.Tpn, AuthKey = StandIns.AuthKey, MerchantNumber = 1, IsMain = hasMainTerminal } }
+                    .Concat(otherTerminals).ToArray(),
                 TipValues = new ChequeTipValues { TipLowest = 18, TipMiddle = 20, TipHighest = 25 },
             });
 
@@ -54,6 +57,11 @@ namespace Dejavoo.Tests
             Tip = new TipPaymentProcessor(license, logger);
             Fee = new FeePaymentProcessor(license, logger);
             Cheque = new ChequeTaskProcessor(logger, Host, printService);
+            if (!joinByHand)
+            {
+                return;
+            }
+
             Host.RegisterPaymentSystem(Card);
             Host.RegisterPaymentSystem(Tip);
             Host.RegisterPaymentSystem(Fee);
