@@ -115,6 +115,12 @@ namespace Resto.Front.Api.UI
 {
     public interface IViewManager
     {
+        /// <summary>
+        /// Shows the on-screen keyboard with the text; the text entered, or null when the cashier cancels.
+        /// </summary>
+        string ShowKeyboard(string initialText);
+
+        void ShowOkPopup(string title, string message);
     }
 }
 

@@ -43,7 +43,7 @@ namespace Dejavoo.Tests
                         new[] { CardPaymentProcessor.SystemKey, FeePaymentProcessor.SystemKey, TipPaymentProcessor.SystemKey },
                         host.PaymentSystems.Select(item => item.PaymentSystemKey).OrderBy(item => item));
                     Assert.IsType<ChequeTaskProcessor>(host.ChequeTaskProcessors.Single());
-                    Assert.Contains("Settle", host.Buttons);
+                    Assert.Equal(new[] { "Adjust tips", "Dejavoo settings", "Settle" }, host.Buttons.OrderBy(item => item));
                 }
 
                 Assert.Empty(host.PaymentSystems);

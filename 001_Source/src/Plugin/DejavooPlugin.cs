@@ -62,6 +62,10 @@ namespace Plugin.App
 
             var terminalService = _container.Resolve<ITerminalService>();
             _subscriptions.Add(integrationService.AddButtonToPluginsMenu("Settle", viewManager => terminalService.Settle()));
+            _subscriptions.Add(integrationService.AddButtonToPluginsMenu("Dejavoo settings",
+                viewManager => ShowScreen(container => PluginScreens.ShowSettings(container, viewManager))));
+            _subscriptions.Add(integrationService.AddButtonToPluginsMenu("Adjust tips",
+                viewManager => ShowScreen(container => PluginScreens.ShowAdjustmentTips(container, viewManager))));
 
             _remotePayTimer = new Timer(_ => RemotePay(terminalService, operationService), null, TimeSpan.Zero, RemotePayInterval);
         }
@@ -106,6 +110,28 @@ namespace Plugin.App
                 .SingleInstance();
 
             return builder.Build();
+        }
+
+        /// <summary>
+        /// Каждое окно плагина в своём STA-потоке.
+        /// </summary>
+        private void ShowScreen(Action<ILifetimeScope> show)
+        {
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    show(_container);
+                }
+                catch (Exception e)
+                {
+                    _logger.Error(e, "[Screens] {ErrorMessage}", e.Message);
+                }
+            });
+
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.IsBackground = true;
+            thread.Start();
         }
 
         private void RemotePay(ITerminalService terminalService, IOperationService operationService)

@@ -11,7 +11,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using Plugin.App.Extensions;
 using Plugin.App.Interfaces;
 using Plugin.App.Models;
 using Plugin.Sdk.Wpf.Controls;

@@ -1,0 +1,10 @@
+namespace Plugin.Sdk.Wpf.Controls
+{
+    public enum StatusPanelState
+    {
+        Default,
+        Correct,
+        Warning,
+        Error,
+    }
+}
