@@ -144,6 +144,25 @@ namespace Dejavoo.Tests
         }
 
         [Fact]
+        public void TipAdjustmentOfAClosedOrderChangesTheTipAtTheTerminalAndTheDonation()
+        {
+            using (var plugin = new PluginHarness(_standIns))
+            {
+                var order = plugin.Host.CreateOrder(17, 60m);
+                var payment = plugin.Host.Pay(order, plugin.CardType, 60m);
+                plugin.Host.Close(order);
+                Assert.Equal(9m, plugin.Payments.GetDejavooPayments().Single(item => item.PaymentId == payment.Id).Tip);
+
+                plugin.Terminal.AdjustTipToPayment(order, payment, 12m, plugin.Host);
+
+                Assert.Equal(12m, order.Donations.Single(item => item.Type.Id == plugin.TipType.Id).Sum);
+                var status = new PaymentClient(new DejavooClientConfig { Server = _standIns.Spin.Url }, StandIns.Logger)
+                    .GetStatus(new StatusBody { Tpn = StandIns.Tpn, Authkey = StandIns.AuthKey, ReferenceId = payment.Id.ToString() });
+                Assert.Equal(12m, status.Data.Amounts.TipAmount);
+            }
+        }
+
+        [Fact]
         public void AnInvalidServerFallsBackToTheDefaultAndIsSaved()
         {
             using (var plugin = new PluginHarness(_standIns))
