@@ -47,10 +47,12 @@ namespace Plugin.App
                 .CreateLogger();
             _logger.Information("Call {MethodName}", "DejavooPlugin");
 
-            _container = BuildContainer(operationService, integrationService);
-
             var precreationTypes = typeof(Processors.CardPaymentProcessor).Assembly.GetTypes()
-                .Where(type => type.GetCustomAttribute<PrecreationAttribute>() != null);
+                .Where(type => type.GetCustomAttribute<PrecreationAttribute>() != null)
+                .ToArray();
+
+            _container = BuildContainer(operationService, integrationService, precreationTypes);
+
             foreach (var type in precreationTypes)
             {
                 var instance = _container.Resolve(type);
@@ -81,7 +83,7 @@ namespace Plugin.App
             }
         }
 
-        private IContainer BuildContainer(IOperationService operationService, IPluginIntegrationService integrationService)
+        private IContainer BuildContainer(IOperationService operationService, IPluginIntegrationService integrationService, Type[] precreationTypes)
         {
             var builder = new ContainerBuilder();
 
@@ -104,10 +106,7 @@ namespace Plugin.App
             builder.RegisterType<RemotePaymentService>().As<IRemotePaymentService>().SingleInstance();
             builder.RegisterType<TerminalService>().As<ITerminalService>().SingleInstance();
 
-            builder.RegisterAssemblyTypes(typeof(Processors.CardPaymentProcessor).Assembly)
-                .Where(type => type.GetCustomAttribute<PrecreationAttribute>() != null)
-                .AsSelf()
-                .SingleInstance();
+            builder.RegisterTypes(precreationTypes).AsSelf().SingleInstance();
 
             return builder.Build();
         }
