@@ -75,8 +75,9 @@ namespace Resto.Front.Api
         }
 
         /// <summary>
-        /// The host's part of a payment: the payment item (a preliminary one of that type, when there is one), the silent
-        /// or the ordinary payment, and the custom data kept on the item.
+        /// The host's part of a payment: the payment item (a preliminary one of that type, when there is one), the data the
+        /// processor collects for a new item (a cashier's payment), the silent or the ordinary payment, and the custom data
+        /// kept on the item.
         /// </summary>
         public IPaymentItem Pay(IOrder order, IPaymentType paymentType, decimal sum)
         {
@@ -93,6 +94,11 @@ namespace Resto.Front.Api
             try
             {
                 var processor = GetProcessor(paymentType);
+                if (isNew)
+                {
+                    processor.CollectData(order.Id, paymentType.Id, User, null, null, context);
+                }
+
                 if (processor.CanPaySilently(paymentItem.Sum, order.Id, paymentType.Id, context))
                 {
                     processor.PaySilently(paymentItem.Sum, order, paymentItem, paymentItem.Id, null, User, null, context);

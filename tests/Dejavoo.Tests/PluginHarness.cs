@@ -10,6 +10,7 @@ using Plugin.App.Services;
 using Plugin.App.Services.Configs;
 using Plugin.App.Services.Dejavoo;
 using Resto.Front.Api;
+using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 
 namespace Dejavoo.Tests
@@ -81,6 +82,20 @@ namespace Dejavoo.Tests
         public TipPaymentProcessor Tip { get; }
         public FeePaymentProcessor Fee { get; }
         public ChequeTaskProcessor Cheque { get; }
+
+        /// <summary>
+        /// What the host does for a cashier's card payment after CollectData, which the licence refuses here: the payment
+        /// item on the order, the registered card processor's Pay, and the custom data that it sets kept on the item.
+        /// </summary>
+        public IPaymentItem PayByCard(IOrder order, decimal sum)
+        {
+            var payment = (InMemoryHost.PaymentItem)Host.AddPreliminaryPaymentItem(sum, new ExternalPaymentItemAdditionalData(), CardType, order, Host.GetCredentials());
+            var context = new DataContext(null);
+            Card.Pay(sum, order, payment, payment.Id, null, Host.User, Host, null, null, context);
+            payment.AdditionalData = new ExternalPaymentItemAdditionalData { CustomData = context.GetCustomData() };
+            payment.IsPreliminary = false;
+            return payment;
+        }
 
         public void Dispose()
         {

@@ -36,8 +36,10 @@ namespace Dejavoo.Tests
             using (var plugin = new PluginHarness(_standIns))
             {
                 var order = plugin.Host.CreateOrder(11, 40m);
+                var refusal = Assert.Throws<PaymentActionFailedException>(() => plugin.Host.Pay(order, plugin.CardType, 40m));
+                Assert.Equal("The Dejavoo plugin license is not active. Please contact your dealer.", refusal.Message);
 
-                var payment = plugin.Host.Pay(order, plugin.CardType, 40m);
+                var payment = plugin.PayByCard(order, 40m);
 
                 var payData = PayData(payment);
                 Assert.Equal(40m, payData.Amount);
@@ -56,11 +58,11 @@ namespace Dejavoo.Tests
             {
                 var order = plugin.Host.CreateOrder(12, 10m);
 
-                var error = Assert.Throws<PaymentActionFailedException>(() => plugin.Host.Pay(order, plugin.CardType, 10m));
+                var error = Assert.Throws<PaymentActionFailedException>(() => plugin.PayByCard(order, 10m));
 
                 Assert.Contains("The payment terminal is not configured.", error.Message);
                 Assert.Contains(plugin.Host.Printed, item => Text(item).Contains("The payment terminal is not configured."));
-                Assert.Empty(order.Payments);
+                Assert.Empty(order.Donations);
             }
         }
 
@@ -70,7 +72,7 @@ namespace Dejavoo.Tests
             using (var plugin = new PluginHarness(_standIns))
             {
                 var order = plugin.Host.CreateOrder(13, 20m);
-                var payment = plugin.Host.Pay(order, plugin.CardType, 20m);
+                var payment = plugin.PayByCard(order, 20m);
                 var customData = ((ExternalPaymentItemAdditionalData)payment.AdditionalData).CustomData;
 
                 var error = Assert.Throws<PaymentActionFailedException>(() => plugin.Host.Refund(order, payment));
@@ -124,7 +126,7 @@ namespace Dejavoo.Tests
             using (var plugin = new PluginHarness(_standIns))
             {
                 var order = plugin.Host.CreateOrder(16, 50m);
-                var payData = PayData(plugin.Host.Pay(order, plugin.CardType, 50m));
+                var payData = PayData(plugin.PayByCard(order, 50m));
                 plugin.Host.Printed.Clear();
 
                 var footer = Text(plugin.Host.Close(order).AfterCheque.Single().Markup);
@@ -149,7 +151,7 @@ namespace Dejavoo.Tests
             using (var plugin = new PluginHarness(_standIns))
             {
                 var order = plugin.Host.CreateOrder(17, 60m);
-                var payment = plugin.Host.Pay(order, plugin.CardType, 60m);
+                var payment = plugin.PayByCard(order, 60m);
                 plugin.Host.Close(order);
                 Assert.Equal(9m, plugin.Payments.GetDejavooPayments().Single(item => item.PaymentId == payment.Id).Tip);
 

@@ -34,11 +34,11 @@ namespace Dejavoo.Tests
             {
                 var order = plugin.Host.CreateOrder(21, 10m);
 
-                var error = Assert.Throws<PaymentActionFailedException>(() => plugin.Host.Pay(order, plugin.CardType, 10m));
+                var error = Assert.Throws<PaymentActionFailedException>(() => plugin.PayByCard(order, 10m));
 
                 Assert.Contains(message, error.Message);
                 Assert.Equal(returned, client.Returns.Any());
-                Assert.Empty(order.Payments);
+                Assert.Empty(order.Donations);
             }
         }
 
@@ -50,10 +50,10 @@ namespace Dejavoo.Tests
             {
                 var order = plugin.Host.CreateOrder(22, 10m);
 
-                plugin.Host.Pay(order, plugin.CardType, 10m);
+                var payment = plugin.PayByCard(order, 10m);
 
                 Assert.Equal(1, client.StatusRequests);
-                Assert.Single(order.Payments);
+                Assert.Equal("1111", plugin.Payments.GetPayData(payment).Last4);
             }
         }
 

@@ -109,7 +109,7 @@ namespace Plugin.App.Services.Dejavoo
                     var tips = (decimal)paymentData.TipAmount / 100;
 
                     _logger.Information("[AWS S3] Transaction {Key} was found for delivery order {OrderNumber}:{OrderId}", 
-                        order.Number, order.Id, paymentData.FileKey);
+                        paymentData.FileKey, order.Number, order.Id);
 
                     DejavooBody createBody = null;
                     if (mainTerminal == null)
