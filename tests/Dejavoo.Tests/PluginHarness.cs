@@ -85,16 +85,13 @@ namespace Dejavoo.Tests
 
         /// <summary>
         /// What the host does for a cashier's card payment after CollectData, which the licence refuses here: the payment
-        /// item on the order, the registered card processor's Pay, and the custom data that it sets kept on the item.
+        /// item stands on the order without Dejavoo data, so the host completes it with the registered card processor's Pay
+        /// and keeps the custom data that it sets on the item.
         /// </summary>
         public IPaymentItem PayByCard(IOrder order, decimal sum)
         {
-            var payment = (InMemoryHost.PaymentItem)Host.AddPreliminaryPaymentItem(sum, new ExternalPaymentItemAdditionalData(), CardType, order, Host.GetCredentials());
-            var context = new DataContext(null);
-            Card.Pay(sum, order, payment, payment.Id, null, Host.User, Host, null, null, context);
-            payment.AdditionalData = new ExternalPaymentItemAdditionalData { CustomData = context.GetCustomData() };
-            payment.IsPreliminary = false;
-            return payment;
+            Host.AddPreliminaryPaymentItem(sum, new ExternalPaymentItemAdditionalData(), CardType, order, Host.GetCredentials());
+            return Host.Pay(order, CardType, sum);
         }
 
         public void Dispose()
