@@ -1,5 +1,6 @@
 // Stand-in for AWS S3 (the npm s3rver cannot read the aws-chunked bodies that AWSSDK.S3 sends): path-style
-// ListObjectsV2, GetObject, PutObject and DeleteObject on the files under a data folder, one folder a bucket.
+// ListObjectsV2 (in pages of 1000 keys, as S3 lists them), GetObject, PutObject and DeleteObject on the files under
+// a data folder, one folder a bucket.
 // It never serves the licence file, so the plugin's licence always refuses here.
 using System;
 using System.IO;
@@ -13,6 +14,7 @@ namespace Servers
     public sealed class S3Server : StubServer
     {
         private const string LicenseFileKey = "license.json";
+        private const int MaxKeys = 1000;
 
         private readonly string _dataFolder;
 
@@ -38,12 +40,16 @@ namespace Servers
                             .Select(item => item.Substring(bucketFolder.Length + 1).Replace(Path.DirectorySeparatorChar, '/'))
                             .Where(item => item != LicenseFileKey)
                             .OrderBy(item => item, StringComparer.Ordinal)
+                            .Where(item => string.CompareOrdinal(item, context.Request.QueryString["continuation-token"] ?? string.Empty) > 0)
                             .ToArray()
                         : new string[0];
+                    var isTruncated = keys.Length > MaxKeys;
+                    keys = keys.Take(MaxKeys).ToArray();
+                    var nextToken = isTruncated ? $"<NextContinuationToken>{SecurityElement.Escape(keys.Last())}</NextContinuationToken>" : string.Empty;
                     var contents = string.Concat(keys.Select(item =>
                         $"<Contents><Key>{SecurityElement.Escape(item)}</Key><Size>{new FileInfo(Path.Combine(bucketFolder, item)).Length}</Size><StorageClass>STANDARD</StorageClass></Contents>"));
                     Answer(context, 200,
-                        $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><ListBucketResult xmlns=\"http://s3.amazonaws.com/doc/2006-03-01/\"><Name>{SecurityElement.Escape(bucket)}</Name><Prefix></Prefix><KeyCount>{keys.Length}</KeyCount><MaxKeys>1000</MaxKeys><IsTruncated>false</IsTruncated>{contents}</ListBucketResult>",
+                        $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><ListBucketResult xmlns=\"http://s3.amazonaws.com/doc/2006-03-01/\"><Name>{SecurityElement.Escape(bucket)}</Name><Prefix></Prefix><KeyCount>{keys.Length}</KeyCount><MaxKeys>{MaxKeys}</MaxKeys><IsTruncated>{isTruncated.ToString().ToLowerInvariant()}</IsTruncated>{nextToken}{contents}</ListBucketResult>",
                         "application/xml");
                     break;
                 case "GET":

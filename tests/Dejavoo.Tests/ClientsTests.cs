@@ -4,6 +4,7 @@ using System.Linq;
 using Clients.Dejavoo.Clients;
 using Clients.Dejavoo.Models;
 using Clients.Dejavoo.Models.Configs;
+using Serilog;
 using Xunit;
 
 namespace Dejavoo.Tests
@@ -50,6 +51,22 @@ namespace Dejavoo.Tests
             Assert.Equal(3.5m, status.Data.Amounts.FeeAmount);
             Assert.Equal(118.5m, status.Data.Amounts.TotalAmount);
             Assert.Equal("4242", status.Data.CardData.Last4);
+        }
+
+        [Fact]
+        public void TheRequestLogLeavesTheAuthKeyOut()
+        {
+            var logFile = Path.GetTempFileName();
+            using (var logger = new LoggerConfiguration().WriteTo.File(logFile).CreateLogger())
+            {
+                new PaymentClient(new DejavooClientConfig { Server = _standIns.Spin.Url }, logger)
+                    .Sale(new DejavooBody(StandIns.Tpn, StandIns.AuthKey, 5m, Guid.NewGuid().ToString(), "17"));
+            }
+
+            var log = File.ReadAllText(logFile);
+            File.Delete(logFile);
+            Assert.Contains(StandIns.Tpn, log);
+            Assert.DoesNotContain(StandIns.AuthKey, log);
         }
 
         [Fact]
@@ -120,6 +137,20 @@ namespace Dejavoo.Tests
             Assert.Equal(new[] { "ref-1", "ref-2" }, payments.Select(item => item.ReferenceId));
             Assert.Equal("5", payments[0].InvoiceNumber);
             Assert.Equal(StandIns.Tpn, payments[0].Tpn);
+        }
+
+        [Fact]
+        public void GetPaymentsReadsTheListingPastItsFirstPage()
+        {
+            var folder = Guid.NewGuid().ToString("N");
+            for (var i = 0; i < 1000; i++)
+                _standIns.PutFile($"{folder}/filler_{i}.json", "{}");
+            _standIns.PutFile($"{folder}/tx_{StandIns.Tpn}_1.json", "{\"Id\":\"last\",\"TPN\":\"" + StandIns.Tpn + "\"}");
+
+            var payments = new RemotePaymentClient(StandIns.Logger, StandIns.NewCache()).GetPayments(Settings);
+            Directory.Delete(Path.Combine(_standIns.DataFolder, StandIns.Bucket, folder), true);
+
+            Assert.Contains("last", payments.Select(item => item.ReferenceId));
         }
 
         [Fact]

@@ -14,7 +14,8 @@ namespace Dejavoo.Tests
     }
 
     /// <summary>
-    /// The SPIn and S3 stand-ins on free loopback ports, shared by the tests (the S3 endpoint is set for the whole process).
+    /// The SPIn and S3 stand-ins on free loopback ports, shared by the tests (the S3 endpoint, and one attempt a request
+    /// so that a failed request fails at once, are set for the whole process).
     /// </summary>
     public sealed class StandIns : IDisposable
     {
@@ -34,6 +35,8 @@ namespace Dejavoo.Tests
             S3 = new S3Server(0, DataFolder);
             S3.Start();
             Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", S3.Url.TrimEnd('/'));
+            Environment.SetEnvironmentVariable("AWS_RETRY_MODE", "standard");
+            Environment.SetEnvironmentVariable("AWS_MAX_ATTEMPTS", "1");
         }
 
         public SpinServer Spin { get; }

@@ -82,6 +82,28 @@ namespace Dejavoo.Tests
         }
 
         [Fact]
+        public void ARemotePaymentWhoseFileCannotBeMovedToSuccessfulIsMovedToFailed()
+        {
+            using (var plugin = new PluginHarness(_standIns, joinByHand: false))
+            {
+                plugin.Host.CreateOrder(33, 25m, isDelivery: true);
+                var folder = Guid.NewGuid().ToString("N");
+                _standIns.PutFile($"{folder}/tx_{StandIns.Tpn}_33.json", "{\"Id\":\"" + folder + "\",\"ClerkId\":\"33\",\"Amount\":2500,\"Status\":1,\"TPN\":\"" + StandIns.Tpn + "\"}");
+                _standIns.PutFile($"Successful transactions/{folder}", "a file where the folder would be");
+
+                using (Start(plugin))
+                {
+                    var stopwatch = Stopwatch.StartNew();
+                    while (!File.Exists(_standIns.BucketFile($"Failed transactions/{folder}/tx_{StandIns.Tpn}_33.json.report")) && stopwatch.Elapsed < TimeSpan.FromSeconds(20))
+                        Thread.Sleep(100);
+                }
+
+                Assert.True(File.Exists(_standIns.BucketFile($"Failed transactions/{folder}/tx_{StandIns.Tpn}_33.json")));
+                Assert.False(File.Exists(_standIns.BucketFile($"{folder}/tx_{StandIns.Tpn}_33.json")));
+            }
+        }
+
+        [Fact]
         public void SettleClosesTheBatchOfEachConfiguredTerminal()
         {
             var second = new DejavooTerminal { Tpn = StandIns.SecondTpn, AuthKey = StandIns.SecondAuthKey };

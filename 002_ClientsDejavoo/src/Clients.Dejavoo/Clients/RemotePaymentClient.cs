@@ -9,6 +9,7 @@ using LazyCache;
 using Newtonsoft.Json;
 using Serilog;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -156,14 +157,17 @@ namespace Clients.Dejavoo.Clients
             catch (AmazonS3Exception ex)
             {
                 this._logger.Information(ex, "[AWS S3] {ErrorMessage}", ex.Message);
+                throw;
             }
             catch (AmazonServiceException ex)
             {
                 this._logger.Information(ex, "[AWS S3] {ErrorMessage}", ex.Message);
+                throw;
             }
             catch (Exception ex)
             {
                 this._logger.Error(ex, "[AWS S3] {ErrorMessage}", ex.Message);
+                throw;
             }
         }
 
@@ -250,8 +254,17 @@ namespace Clients.Dejavoo.Clients
                 BucketName = settings.BucketName,
             };
 
-            var result = client.ListObjectsV2(request);
-            return result.S3Objects.Select(item => item.Key).ToArray();
+            var keys = new List<string>();
+            ListObjectsV2Response result;
+            do
+            {
+                result = client.ListObjectsV2(request);
+                keys.AddRange(result.S3Objects.Select(item => item.Key));
+                request.ContinuationToken = result.NextContinuationToken;
+            }
+            while (result.IsTruncated);
+
+            return keys.ToArray();
         }
 
         private string GetFileData(AmazonS3Client client, AwsSettings settings, string fileKey)

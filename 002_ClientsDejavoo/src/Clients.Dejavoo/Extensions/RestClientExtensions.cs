@@ -1,6 +1,7 @@
 using Clients.Dejavoo.Models;
 using LazyCache;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Polly;
 using RestSharp;
 using System;
@@ -22,8 +23,8 @@ namespace Clients.Dejavoo.Extensions
             {
                 var query = request.Resource;
                 var parameters = request.Parameters?.Where(i => i.Type == ParameterType.GetOrPost).Select(item => (item.Name, item.Value));
-                var headers = request.Parameters?.Where(i => i.Type == ParameterType.HttpHeader).Select(item => (item.Name, item.Value));
-                var body = request.Parameters?.Where(i => i.Type == ParameterType.RequestBody).Select(item => (item.Name, item.Value)).FirstOrDefault().Value;
+                var headers = request.Parameters?.Where(i => i.Type == ParameterType.HttpHeader).Select(item => item.Name);
+                var body = WithoutAuthKey(request.Parameters?.Where(i => i.Type == ParameterType.RequestBody).Select(item => (item.Name, item.Value)).FirstOrDefault().Value);
 
                 var request2 = new { query, parameters, headers, body };
                 var response2 = new
@@ -61,6 +62,22 @@ namespace Clients.Dejavoo.Extensions
             {
                 logger?.Error(exception, exception.Message);
             }
+        }
+
+        private static object WithoutAuthKey(object body)
+        {
+            if (body is null || !(JToken.FromObject(body) is JObject json))
+            {
+                return body;
+            }
+
+            var authKey = json.Property("Authkey", StringComparison.OrdinalIgnoreCase);
+            if (authKey != null)
+            {
+                authKey.Value = "***";
+            }
+
+            return json.ToObject<Dictionary<string, object>>();
         }
 
         public static RestResponse<T> Execute<T>(this RestClient client, RestRequest request, LoggerTAlias logger)
@@ -186,7 +203,7 @@ namespace Clients.Dejavoo.Extensions
                 throw new ArgumentNullException(nameof(client));
             }
 
-            var key = $"{request.Resource}-{request.Parameters?.Sum(item => (long)item.Value.GetHashCode())}";
+            var key = $"{request.Resource}-{JsonConvert.SerializeObject(request.Parameters?.Select(item => new { item.Type, item.Name, item.Value }))}";
 
             RestResponse<T> restResponse = null;
 
