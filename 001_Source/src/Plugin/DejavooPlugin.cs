@@ -112,7 +112,7 @@ namespace Plugin.App
         }
 
         /// <summary>
-        /// Каждое окно плагина в своём STA-потоке.
+        /// Окно плагина открывается из своего потока (сами окна живут в общем STA-потоке PluginScreens).
         /// </summary>
         private void ShowScreen(Action<ILifetimeScope> show)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Reactive.Concurrency;
+using System.Threading;
 using System.Windows.Threading;
 using Autofac;
 using Plugin.App.Wpf.ViewModels;
@@ -22,6 +23,7 @@ namespace Plugin.App
     {
         private static readonly object RegistrationLock = new object();
         private static bool _isRegistered;
+        private static Dispatcher _dispatcher;
 
         public static void ShowSettings(ILifetimeScope container, IViewManager viewManager)
         {
@@ -34,30 +36,29 @@ namespace Plugin.App
         }
 
         /// <summary>
-        /// Показывает окно на текущем (STA) потоке до его закрытия.
+        /// Показывает окно в общем для всех окон плагина STA-потоке (RxApp.MainThreadScheduler у них один).
         /// </summary>
         private static void Show<TViewModel>(ILifetimeScope container, IViewManager viewManager)
             where TViewModel : IRoutableViewModel
         {
             RegisterViews();
-            RxApp.MainThreadScheduler = new DispatcherScheduler(Dispatcher.CurrentDispatcher);
 
-            var screen = new AppRouterScreen();
-            using (var scope = container.BeginLifetimeScope(builder =>
+            _dispatcher.Invoke(() =>
             {
-                builder.RegisterInstance(screen).AsSelf().As<IScreen>();
-                if (viewManager != null)
-                    builder.RegisterInstance(viewManager).As<IViewManager>();
-                builder.RegisterType<DialogService>().As<IDialogService>();
-                builder.RegisterType<DialogNotifyService>().As<IDialogNotifyService>();
-                builder.RegisterType<TViewModel>();
-            }))
-            {
+                var screen = new AppRouterScreen();
+                var scope = container.BeginLifetimeScope(builder =>
+                {
+                    builder.RegisterInstance(screen).AsSelf().As<IScreen>();
+                    if (viewManager != null)
+                        builder.RegisterInstance(viewManager).As<IViewManager>();
+                    builder.RegisterType<DialogService>().As<IDialogService>();
+                    builder.RegisterType<DialogNotifyService>().As<IDialogNotifyService>();
+                    builder.RegisterType<TViewModel>();
+                });
                 screen.Router.Navigate.Execute(scope.Resolve<TViewModel>()).Subscribe();
-                screen.View.Closed += (sender, args) => screen.View.Dispatcher.InvokeShutdown();
+                screen.View.Closed += (sender, args) => scope.Dispose();
                 screen.View.Show();
-                Dispatcher.Run();
-            }
+            });
         }
 
         private static void RegisterViews()
@@ -71,6 +72,19 @@ namespace Plugin.App
                 Locator.CurrentMutable.RegisterConstant(new ActivationForViewFetcher(), typeof(IActivationForViewFetcher));
                 Locator.CurrentMutable.RegisterConstant(new BoolToVisibilityConverter(), typeof(IBindingTypeConverter));
                 Locator.CurrentMutable.RegisterConstant(new ResourceService(), typeof(ResourceService));
+
+                var started = new ManualResetEventSlim();
+                var thread = new Thread(() =>
+                {
+                    _dispatcher = Dispatcher.CurrentDispatcher;
+                    started.Set();
+                    Dispatcher.Run();
+                });
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.IsBackground = true;
+                thread.Start();
+                started.Wait();
+                RxApp.MainThreadScheduler = new DispatcherScheduler(_dispatcher);
                 _isRegistered = true;
             }
         }

@@ -273,15 +273,15 @@ public class AdjustmentTipsViewModel : ReactiveObject, Splat.IEnableLogger, IRou
 
                 SelectedPayment.Tip = Tips;
 
+                _logger.Information(
+                    "[DEBUG][{ActionName}] OrderId:{OrderId} PaymentId:{PaymentId} PaymentSum:{PaymentSum} Tips:{Tips}",
+                    nameof(AdjustTips), order.Id, oldPayment.Id, oldPayment.Sum, Tips);
+
                 Clear();
 
                 StatusState = StatusPanelState.Correct;
                 StatusText =
                     "The tip was added successfully. If you need to add an additional tip, you can continue by selecting a new payment.";
-
-                _logger.Information(
-                    "[DEBUG][{ActionName}] OrderId:{OrderId} PaymentId:{PaymentId} PaymentSum:{PaymentSum} Tips:{Tips}",
-                    nameof(AdjustTips), order.Id, oldPayment.Id, oldPayment.Sum, Tips);
             }
             catch (Exception ex)
             {

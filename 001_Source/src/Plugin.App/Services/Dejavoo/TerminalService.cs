@@ -251,6 +251,9 @@ namespace Plugin.App.Services.Dejavoo
             catch (Exception e)
             {
                 _logger.Information("Payment failed as part of a Sail request: {Message}", e.Message);
+                var statusCode = response?.Data?.GeneralResponse?.StatusCode;
+                if (statusCode == "0001" || statusCode == "1001")
+                    throw;
             }
 
             if (dejavooPayData is null)
