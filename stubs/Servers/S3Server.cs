@@ -35,12 +35,13 @@ namespace Servers
             switch (context.Request.HttpMethod)
             {
                 case "GET" when key.Length == 0:
+                    var continuationToken = context.Request.QueryString["continuation-token"] ?? string.Empty;
                     var keys = Directory.Exists(bucketFolder)
                         ? Directory.GetFiles(bucketFolder, "*", SearchOption.AllDirectories)
                             .Select(item => item.Substring(bucketFolder.Length + 1).Replace(Path.DirectorySeparatorChar, '/'))
                             .Where(item => item != LicenseFileKey)
                             .OrderBy(item => item, StringComparer.Ordinal)
-                            .Where(item => string.CompareOrdinal(item, context.Request.QueryString["continuation-token"] ?? string.Empty) > 0)
+                            .Where(item => string.CompareOrdinal(item, continuationToken) > 0)
                             .ToArray()
                         : new string[0];
                     var isTruncated = keys.Length > MaxKeys;
