@@ -3,9 +3,9 @@ using Clients.Dejavoo.Interfaces;
 using Clients.Dejavoo.Models;
 using RestSharp;
 using RestSharp.Serializers.NewtonsoftJson;
+using Serilog;
 using System;
 using System.Net;
-using LoggerTAlias = Serilog.ILogger;
 
 namespace Clients.Dejavoo.Clients
 {
@@ -13,9 +13,9 @@ namespace Clients.Dejavoo.Clients
     {
         private const string TerminalStatusRoute = "spin/v2/Common/TerminalStatus";
 
-        private readonly LoggerTAlias _logger;
+        private readonly ILogger _logger;
 
-        public CommonClient(LoggerTAlias logger)
+        public CommonClient(ILogger logger)
         {
             _logger = logger;
         }

@@ -4,20 +4,19 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Polly;
 using RestSharp;
+using Serilog;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net;
-using System.Threading;
 using System.Threading.Tasks;
-using LoggerTAlias = Serilog.ILogger;
 
 namespace Clients.Dejavoo.Extensions
 {
     internal static class RestClientExtensions
     {
-        private static void ExecuteToLog(RestClient client, RestRequest request, RestResponse response, LoggerTAlias logger, Stopwatch stopwatch)
+        private static void ExecuteToLog(RestClient client, RestRequest request, RestResponse response, ILogger logger, Stopwatch stopwatch)
         {
             try
             {
@@ -26,8 +25,8 @@ namespace Clients.Dejavoo.Extensions
                 var headers = request.Parameters?.Where(i => i.Type == ParameterType.HttpHeader).Select(item => item.Name);
                 var body = WithoutAuthKey(request.Parameters?.Where(i => i.Type == ParameterType.RequestBody).Select(item => (item.Name, item.Value)).FirstOrDefault().Value);
 
-                var request2 = new { query, parameters, headers, body };
-                var response2 = new
+                var requestLog = new { query, parameters, headers, body };
+                var responseLog = new
                 {
                     stopwatch.Elapsed,
                     StatusCode = response?.StatusCode,
@@ -50,12 +49,12 @@ namespace Clients.Dejavoo.Extensions
                             "{Method} {AbsolutePath} failed.\n{@Request}\n{@Response}",
                             request.Method,
                             client.BuildUri(request).AbsolutePath,
-                            request2,
-                            response2);
+                            requestLog,
+                            responseLog);
                 }
                 else
                 {
-                    logger?.Information(response.ErrorException, "{Method} {AbsolutePath}\n{@Request}\n{@Response}", request.Method, client.BuildUri(request).AbsolutePath, request2, response2);
+                    logger?.Information(response.ErrorException, "{Method} {AbsolutePath}\n{@Request}\n{@Response}", request.Method, client.BuildUri(request).AbsolutePath, requestLog, responseLog);
                 }
             }
             catch (Exception exception)
@@ -80,7 +79,7 @@ namespace Clients.Dejavoo.Extensions
             return json.ToObject<Dictionary<string, object>>();
         }
 
-        public static RestResponse<T> Execute<T>(this RestClient client, RestRequest request, LoggerTAlias logger)
+        public static RestResponse<T> Execute<T>(this RestClient client, RestRequest request, ILogger logger)
         {
             if (client is null)
             {
@@ -93,7 +92,7 @@ namespace Clients.Dejavoo.Extensions
 
             RestResponse<T> restResponse = null;
 
-            var sp = Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             try
             {
                 return restResponse = client.Execute<T>(request);
@@ -110,11 +109,11 @@ namespace Clients.Dejavoo.Extensions
             }
             finally
             {
-                sp.Stop();
-                ExecuteToLog(client, request, restResponse, logger, sp);
+                stopwatch.Stop();
+                ExecuteToLog(client, request, restResponse, logger, stopwatch);
             }
         }
-        public static RestResponse Execute(this RestClient client, RestRequest request, LoggerTAlias logger)
+        public static RestResponse Execute(this RestClient client, RestRequest request, ILogger logger)
         {
             if (client is null)
             {
@@ -127,10 +126,10 @@ namespace Clients.Dejavoo.Extensions
 
             RestResponse restResponse = null;
 
-            var sp = Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             try
             {
-                return restResponse = client.Execute(request, default(CancellationToken));
+                return restResponse = client.Execute(request);
             }
             catch (Exception ex)
             {
@@ -143,12 +142,12 @@ namespace Clients.Dejavoo.Extensions
             }
             finally
             {
-                sp.Stop();
-                ExecuteToLog(client, request, restResponse, logger, sp);
+                stopwatch.Stop();
+                ExecuteToLog(client, request, restResponse, logger, stopwatch);
             }
         }
 
-        public static RestResponse<T> SafeExecute<T>(this RestClient client, RestRequest request, LoggerTAlias logger, int retryCount = 5, int sleepSeconds = 1)
+        public static RestResponse<T> SafeExecute<T>(this RestClient client, RestRequest request, ILogger logger, int retryCount = 5, int sleepSeconds = 1)
             where T : class
         {
             if (client is null)
@@ -172,7 +171,7 @@ namespace Clients.Dejavoo.Extensions
                         restResponse.Result.Content))
                 .Execute(() => client.Execute<T>(request, logger));
         }
-        public static RestResponse SafeExecute(this RestClient client, RestRequest request, LoggerTAlias logger, int retryCount = 5, int sleepSeconds = 1)
+        public static RestResponse SafeExecute(this RestClient client, RestRequest request, ILogger logger, int retryCount = 5, int sleepSeconds = 1)
         {
             if (client is null)
             {
@@ -195,7 +194,7 @@ namespace Clients.Dejavoo.Extensions
                 .Execute(() => client.Execute(request, logger));
         }
 
-        public static RestResponse<T> CachedExecute<T>(this RestClient client, RestRequest request, LoggerTAlias logger, IAppCache appCache, TimeSpan? expires = null)
+        public static RestResponse<T> CachedExecute<T>(this RestClient client, RestRequest request, ILogger logger, IAppCache appCache, TimeSpan? expires = null)
             where T : class
         {
             if (client is null)
