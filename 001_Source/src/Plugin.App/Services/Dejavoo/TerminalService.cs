@@ -12,7 +12,6 @@ namespace Plugin.App.Services.Dejavoo
     using Clients.Dejavoo.Models;
     using Polly;
     using Resto.Front.Api;
-    using Resto.Front.Api.Data.Common;
     using Resto.Front.Api.Data.Orders;
     using Resto.Front.Api.Data.Payments;
     using Resto.Front.Api.Data.Security;
@@ -38,7 +37,7 @@ namespace Plugin.App.Services.Dejavoo
         private readonly IReceiptFooterStorageService _footerStorageService;
         private readonly BaseConfigurationService<DejavooConfig> _configurationService;
 
-        private readonly List<string> _sendedReferenceIds;
+        private readonly List<string> _sentReferenceIds;
 
         #endregion
 
@@ -68,7 +67,7 @@ namespace Plugin.App.Services.Dejavoo
             _footerStorageService = footerStorageService;
             _configurationService = configurationService;
 
-            _sendedReferenceIds = new List<string>();
+            _sentReferenceIds = new List<string>();
         }
 
         #endregion
@@ -89,13 +88,11 @@ namespace Plugin.App.Services.Dejavoo
                 .Where(item => !item.Payments.Any())
                 .Where(item => item.Status < OrderStatus.Closed);
 
-            var remotePaymentData = new {
-                remotePaymentDatas = _remotePaymentService.GetUnhandledRemotePayments()?
-                    .Where(item => item.Status == 1)
-                    ?? Enumerable.Empty<RemotePaymentData>()
-            };
+            var remotePayments = _remotePaymentService.GetUnhandledRemotePayments()?
+                .Where(item => item.Status == 1)
+                ?? Enumerable.Empty<RemotePaymentData>();
 
-            foreach (var item in deliveryOrders.SelectMany(order => remotePaymentData.remotePaymentDatas.Select(data => new { Order = order, PaymentData = data })).Where(x =>
+            foreach (var item in deliveryOrders.SelectMany(order => remotePayments.Select(data => new { Order = order, PaymentData = data })).Where(x =>
                          x.Order.Number.ToString() == x.PaymentData.InvoiceNumber).Where(x =>
                          x.Order.ResultSum == (decimal)x.PaymentData.Amount / 100))
             {
@@ -152,7 +149,7 @@ namespace Plugin.App.Services.Dejavoo
                     var additionalData = new ExternalPaymentItemAdditionalData()
                     { CustomData = dejavooPayData.ToJson() };
 
-                    order = operationService.GetDeliveryOrderById(((IEntity)order).Id);
+                    order = operationService.GetDeliveryOrderById(order.Id);
 
                     operationService.AddPreliminaryPaymentItem(
                         amount,
@@ -588,7 +585,7 @@ namespace Plugin.App.Services.Dejavoo
             };
 
             RestResponse<ResponseData> response = null;
-            if (_sendedReferenceIds.Contains(referenceId))
+            if (_sentReferenceIds.Contains(referenceId))
             {
                 response = GetSaleResult(tpn, authkey, merchantNumber, referenceId);
             }
@@ -596,7 +593,7 @@ namespace Plugin.App.Services.Dejavoo
             if ((response?.Data?.GeneralResponse?.Message ?? string.Empty) != "Approved")
             {
                 response = _paymentClient.Sale(createBody);
-                _sendedReferenceIds.Add(referenceId);
+                _sentReferenceIds.Add(referenceId);
             }
 
             return (createBody, response);
@@ -613,16 +610,14 @@ namespace Plugin.App.Services.Dejavoo
                 ReferenceId = referenceId
             };
 
-            var response = _paymentClient.GetStatus(statusBody);
-
-            return response;
+            return _paymentClient.GetStatus(statusBody);
         }
 
         private RestResponse<ResponseData> WaitSaleResult(string tpn, string authkey, int merchantNumber, string referenceId)
         {
             Thread.Sleep(TimeSpan.FromSeconds(5));
 
-            var response2 = Policy.HandleResult<RestResponse<ResponseData>>(item =>
+            return Policy.HandleResult<RestResponse<ResponseData>>(item =>
                 {
                     if (item.StatusCode == 0)
                     {
@@ -664,8 +659,6 @@ namespace Plugin.App.Services.Dejavoo
                 {
                     return GetSaleResult(tpn, authkey, merchantNumber, referenceId);
                 });
-
-            return response2;
         }
 
         private bool CheckCombinedPayment(IOrder order, IPaymentItem payment)
