@@ -14,7 +14,7 @@ namespace Plugin.App.Interfaces
 
         int CountPayments(Guid orderId);
 
-        IEnumerable<(IPaymentItem, DejavooPayData)> GetPayments(Guid orderId);
+        IEnumerable<(IPaymentItem paymentItem, DejavooPayData payData)> GetPayments(Guid orderId);
 
         void TryAddReceiptFooterToElement(Guid orderId, XElement element);
     }

@@ -158,12 +158,7 @@ namespace Plugin.App.Services.Dejavoo
                     element.Add(document.Markup);
                 }
 
-                var document1 = new Document
-                {
-                    Markup = element
-                };
-
-                TryPrint(document1);
+                TryPrint(new Document { Markup = element });
                 stopwatch.Stop();
                 _logger.Information("[{ModuleName}][{MethodName}] stopwatch:{Stopwatch}", "PrintService", "TryPrintCopyOrderReceipt", stopwatch.Elapsed);
             }

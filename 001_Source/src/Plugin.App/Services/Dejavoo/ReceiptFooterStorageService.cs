@@ -18,14 +18,14 @@ namespace Plugin.App.Services.Dejavoo
         private readonly ILogger _logger;
         private readonly IOperationService _operationService;
         private readonly BaseConfigurationService<DejavooConfig> _configurationService;
-        private readonly List<(Guid orderId, IPaymentItem, DejavooPayData)> _values;
+        private readonly List<(Guid orderId, IPaymentItem paymentItem, DejavooPayData payData)> _values;
 
         public ReceiptFooterStorageService(ILogger logger, IPaymentsService paymentsService, IOperationService operationService, BaseConfigurationService<DejavooConfig> configurationService)
         {
             _logger = logger;
             _operationService = operationService;
             _configurationService = configurationService;
-            _values = new List<(Guid orderId, IPaymentItem, DejavooPayData)>();
+            _values = new List<(Guid orderId, IPaymentItem paymentItem, DejavooPayData payData)>();
             LoadInfo(logger, paymentsService, operationService);
         }
 
@@ -38,7 +38,7 @@ namespace Plugin.App.Services.Dejavoo
         public void RemovePaymentInfo(Guid paymentItemId)
         {
             _logger.Information("Removed payment:{PaymentId}", paymentItemId);
-            _values.Where(item => item.Item2.Id == paymentItemId).ToList().ForEach(item => _values.Remove(item));
+            _values.Where(item => item.paymentItem.Id == paymentItemId).ToList().ForEach(item => _values.Remove(item));
         }
 
         public int CountPayments(Guid orderId)
@@ -46,9 +46,9 @@ namespace Plugin.App.Services.Dejavoo
             return GetPayments(orderId).Count();
         }
 
-        public IEnumerable<(IPaymentItem, DejavooPayData)> GetPayments(Guid orderId)
+        public IEnumerable<(IPaymentItem paymentItem, DejavooPayData payData)> GetPayments(Guid orderId)
         {
-            return _values.Where(item => item.orderId == orderId).Select(item => (item.Item2, item.Item3));
+            return _values.Where(item => item.orderId == orderId).Select(item => (item.paymentItem, item.payData));
         }
 
         public void TryAddReceiptFooterToElement(Guid orderId, XElement element)
@@ -67,8 +67,7 @@ namespace Plugin.App.Services.Dejavoo
 
                 if (payments.Count() == 1)
                 {
-                    var firstPayment = payments.First();
-                    var payData = payments.First().Item2;
+                    var payData = payments.First().payData;
                     if (payData != null)
                     {
                         element.Add(new XElement("line"));
@@ -80,7 +79,7 @@ namespace Plugin.App.Services.Dejavoo
                 {
                     foreach (var item in payments)
                     {
-                        var payData = item.Item2;
+                        var payData = item.payData;
                         element.Add(new XElement("line"));
                         ReceiptHelpers.AddPaymentData(element, order, payData);
                     }
@@ -101,12 +100,11 @@ namespace Plugin.App.Services.Dejavoo
                 var cardPayments = paymentsService.GetCardPayments(order);
                 foreach (var payment in cardPayments)
                 {
-                    var orderId = order.Id;
                     var payData = paymentsService.GetPayData(payment);
                     if (payData != null)
                         AddPaymentInfo(order.Id, payment, payData);
                     else
-                        logger.Information("Payment:{PaymentId} not added to order:{OrderId} because payData is null", payment.Id, orderId);
+                        logger.Information("Payment:{PaymentId} not added to order:{OrderId} because payData is null", payment.Id, order.Id);
                 }
             }
         }

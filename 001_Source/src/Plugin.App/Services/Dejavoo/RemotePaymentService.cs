@@ -26,8 +26,7 @@ namespace Plugin.App.Services.Dejavoo
         public RemotePaymentData[] GetUnhandledRemotePayments()
         {
             var settings = GetAwsSettings();
-            var payments = _remotePaymentClient.GetPayments(settings, FailedDirectoryName, SuccessfulDirectoryName);
-            return payments;
+            return _remotePaymentClient.GetPayments(settings, FailedDirectoryName, SuccessfulDirectoryName);
         }
 
         public void MarkAsFailed(RemotePaymentData remotePaymentData, string reportContent = null)
