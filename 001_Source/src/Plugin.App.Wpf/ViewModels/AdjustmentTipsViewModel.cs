@@ -236,7 +236,7 @@ public class AdjustmentTipsViewModel : ReactiveObject, Splat.IEnableLogger, IRou
                 StatusText = "To add a tip, you must specify a zero (to cancel a tip) or a positive amount.";
                 return;
             }
-            if (((Tips / SelectedPayment.Amount) > 0.3m))
+            if (Tips / SelectedPayment.Amount > 0.3m)
             {
                 var result = _dialogService.ShowYesNo("", $"Are you sure you want to proceed with the payment?\n" + $"Tip amount {Tips:F2}", "Yes", "No");
                 Dispatcher.Invoke(() => ((AppRouterScreen)HostScreen).View.Activate());

@@ -19,7 +19,7 @@ using Resto.Front.Api.Data.Payments;
 namespace Plugin.App.Processors
 {
     [UsedImplicitly]
-    [PrecreationAttribute]
+    [Precreation]
     public sealed class CardPaymentProcessor : IPaymentProcessor
     {
         private readonly ILogger _logger;

@@ -16,7 +16,7 @@ using Plugin.Sdk.Attributes;
 namespace Plugin.App.Processors
 {
     [UsedImplicitly]
-    [PrecreationAttribute]
+    [Precreation]
     public sealed class ChequeTaskProcessor : MarshalByRefObject, IChequeTaskProcessor
     {
         private readonly ILogger _logger;
@@ -187,7 +187,7 @@ namespace Plugin.App.Processors
         /// <param name="authUser">Пользователь, который авторизовался перед задачей печати Z-отчета</param>
         /// <param name="viewManager">Менеджер представлений, при использовании открытых методов вызывающий CashChangeRequestProcessor интерфейса</param>
         [UsedImplicitly]
-        public void BeforeZReport(ICashRegisterInfo device, Decimal cashRest, IUser authUser, IViewManager viewManager)
+        public void BeforeZReport(ICashRegisterInfo device, decimal cashRest, IUser authUser, IViewManager viewManager)
         {
             _logger.Information("Call {MethodName}", nameof(BeforeZReport));
         }

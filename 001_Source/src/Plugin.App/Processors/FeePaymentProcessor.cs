@@ -15,7 +15,7 @@ using Serilog;
 namespace Plugin.App.Processors
 {
     [UsedImplicitly]
-    [PrecreationAttribute]
+    [Precreation]
     public sealed class FeePaymentProcessor : IPaymentProcessor
     {
         private readonly ILogger _logger;

@@ -15,7 +15,7 @@ using System;
 namespace Plugin.App.Processors
 {
     [UsedImplicitly]
-    [PrecreationAttribute]
+    [Precreation]
     public sealed class TipPaymentProcessor : IPaymentProcessor
     {
         private readonly ILicenseService _licenseService;
